@@ -89,6 +89,18 @@ namespace BashScrape.Tests
 		}
 
 		[Fact]
+		public void LoadSavedLoadsQdbPutInWorkingFolder()
+		{
+			Form1 f = Open();
+			Find<Button>(f, "cmdLoadSaved").PerformClick();
+			AssertLoaded(f, false);
+			WriteQdb(4, 2, "four", 5, 9, "five");
+			Find<Button>(f, "cmdLoadSaved").PerformClick();
+			AssertLoaded(f, true);
+			AssertQuote(f, 5, "five", 9);
+		}
+
+		[Fact]
 		public void QuoteNumberShowsQuoteAndRating()
 		{
 			WriteQdb(1, 10, "first", 2, -3, "second\r\nline", 3, 7, "third");

@@ -434,7 +434,7 @@ namespace BashScrape
 
 		private void cmdLoadSaved_Click(object sender, System.EventArgs e)
 		{
-
+			Form1_Load(sender, e);
 		}
 
 		private void txtQuoteNum_TextChanged(object sender, System.EventArgs e)
