@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Windows.Forms;
 using BashScrape;
@@ -136,6 +139,37 @@ namespace BashScrape.Tests
 			cmdSearch.PerformClick();
 			Assert.Equal(width, f.Width);
 			Assert.Equal("Search >>>", cmdSearch.Text);
+		}
+
+		// Serves the test's own quotes from the bash.org stand-in in stubs/ and downloads them through it.
+		[Fact]
+		public void DownloadReadsEveryPageAndSavesQdb()
+		{
+			File.WriteAllText("quotes.txt", "7 12\n<Bob> a < b & \"c\" > d\n<Al> ok\n%\n8 -5\nminus\n%\n9 0\nzero\n%\n10 3\nnext page\n");
+			string stub = AppDomain.CurrentDomain.BaseDirectory;
+			while (!File.Exists(Path.Combine(stub, "stubs/bash_org.py")))
+				stub = Path.GetDirectoryName(stub.TrimEnd('/'));
+			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			Process server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(stub, "stubs/bash_org.py") + "\" quotes.txt " + port) { UseShellExecute = false });
+			try {
+				WaitFor(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch { return false; } });
+				WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
+				Form1 f = Open();
+				Find<Button>(f, "cmdScrape").PerformClick();
+				WaitFor(() => Find<TextBox>(f, "txtCurPage").Text == "Database updated" && !Find<Button>(f, "cmdLoadSaved").Enabled);
+				AssertQuote(f, 7, "<Bob> a < b & \"c\" > d\r\n<Al> ok", 12);
+				AssertQuote(f, 8, "minus", -5);
+				AssertQuote(f, 9, "zero", 0);
+				AssertQuote(f, 10, "next page", 3);
+				Form1 g = Open();
+				AssertLoaded(g, true);
+				AssertQuote(g, 7, "<Bob> a < b & \"c\" > d\r\n<Al> ok", 12);
+			} finally {
+				server.Kill();
+			}
 		}
 	}
 }
