@@ -158,8 +158,10 @@ namespace BashScrape.Tests
 				WaitFor(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch { return false; } });
 				WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
 				Form1 f = Open();
+				TextBox txtCurPage = Find<TextBox>(f, "txtCurPage");
+				Button cmdLoadSaved = Find<Button>(f, "cmdLoadSaved");
 				Find<Button>(f, "cmdScrape").PerformClick();
-				WaitFor(() => Find<TextBox>(f, "txtCurPage").Text == "Database updated" && !Find<Button>(f, "cmdLoadSaved").Enabled);
+				WaitFor(() => txtCurPage.Text == "Database updated" && !cmdLoadSaved.Enabled);
 				AssertQuote(f, 7, "<Bob> a < b & \"c\" > d\r\n<Al> ok", 12);
 				AssertQuote(f, 8, "minus", -5);
 				AssertQuote(f, 9, "zero", 0);
