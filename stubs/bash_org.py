@@ -48,7 +48,7 @@ class Handler(BaseHTTPRequestHandler):
             n = int(parse_qs(urlsplit(self.path).query).get("browse", ["1"])[0])
         except ValueError:
             n = 1
-        body = page(load(sys.argv[1]), n).encode("utf-8")
+        body = page(QUOTES, n).encode("utf-8")
         self.send_response(200)
         self.send_header("Content-Type", "text/html; charset=utf-8")
         self.send_header("Content-Length", str(len(body)))
@@ -60,4 +60,5 @@ class Handler(BaseHTTPRequestHandler):
 
 
 if __name__ == "__main__":
+    QUOTES = load(sys.argv[1])
     HTTPServer(("127.0.0.1", int(sys.argv[2])), Handler).serve_forever()
