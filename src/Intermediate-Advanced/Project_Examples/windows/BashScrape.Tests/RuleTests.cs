@@ -22,6 +22,7 @@ namespace BashScrape.Tests
 			Assert.Equal(0, q.rating);
 			Assert.True(q.searchMatch("hello WORLD"));
 			Assert.False(q.searchMatch("bye"));
+			Assert.False(new DBQuote("1", null).searchMatch("x"));
 		}
 	}
 }

@@ -28,7 +28,7 @@ namespace BashScrape
 
 		public bool searchMatch(string str)
 		{
-			if (quote.ToLower().IndexOf(str.ToLower()) != -1)
+			if (quote != null && quote.ToLower().IndexOf(str.ToLower()) != -1)
 				return true;
 			else
 				return false;
