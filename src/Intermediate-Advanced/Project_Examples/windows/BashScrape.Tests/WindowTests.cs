@@ -23,6 +23,8 @@ namespace BashScrape.Tests
 		{
 			Directory.CreateDirectory(dir);
 			Directory.SetCurrentDirectory(dir);
+			// As .NET does under a debugger: a control touched from another thread throws
+			Control.CheckForIllegalCrossThreadCalls = true;
 		}
 
 		public void Dispose()
@@ -127,6 +129,8 @@ namespace BashScrape.Tests
 			Assert.Equal(width + 192, f.Width);
 			Assert.Equal("Hide <<<", cmdSearch.Text);
 
+			// Typed key by key: only the last search's matches stay
+			Find<TextBox>(f, "txtSearch").Text = "o";
 			Find<TextBox>(f, "txtSearch").Text = "foo";
 			Label lblResults = Find<Label>(f, "lblResults");
 			WaitFor(() => lblResults.Text == "2 / 3 matches");

@@ -394,7 +394,7 @@ namespace BashScrape
 
 
 			for (int i = 1; i <= maxPage; i++) {
-				txtCurPage.Text = i.ToString();
+				Invoke(new MethodInvoker(delegate { txtCurPage.Text = i.ToString(); }));
 				str = getURL("http://www.bash.org/?browse=" + i.ToString());
 				str = convertHtmlEntities(str);
 
@@ -413,10 +413,10 @@ namespace BashScrape
 					table.Add(id, new DBQuote(rating, quote));
 				}
 			}
-			txtCurPage.Text = "Database updated";
+			Invoke(new MethodInvoker(delegate { txtCurPage.Text = "Database updated"; }));
 			saveHashtable("bash-hash.dat", table);
 			currentDBTable = table;
-			SetUIState(true);
+			Invoke(new MethodInvoker(delegate { SetUIState(true); }));
 			thrScrape = null;
 
 		}
@@ -512,11 +512,16 @@ namespace BashScrape
 		{
 			foreach (int num in currentDBTable.Keys) {
 				DBQuote curQuote = (DBQuote)currentDBTable[num];
-				if (curQuote.searchMatch(searchText))
-					lbResults.Items.Add(num);
-				int matchCount = lbResults.Items.Count;;
-				int totalCount = currentDBTable.Count;
-				lblResults.Text = matchCount.ToString() + " / " + totalCount.ToString() + " matches";
+				bool match = curQuote.searchMatch(searchText);
+				// Shown on the UI thread; waiting for it ends when the thread should exit
+				IAsyncResult shown = BeginInvoke(new MethodInvoker(delegate {
+					if (match)
+						lbResults.Items.Add(num);
+					int matchCount = lbResults.Items.Count;;
+					int totalCount = currentDBTable.Count;
+					lblResults.Text = matchCount.ToString() + " / " + totalCount.ToString() + " matches";
+				}));
+				while (!shown.AsyncWaitHandle.WaitOne(10, false) && !searchThreadShouldExit) {}
 
 				if (searchThreadShouldExit) break;
 			}
@@ -534,7 +539,8 @@ namespace BashScrape
 
 			searchThreadShouldExit = false;
 			searchText = txtSearch.Text;
-			lbResults.Items.Clear();
+			// Cleared behind the results that the old thread has queued
+			BeginInvoke(new MethodInvoker(lbResults.Items.Clear));
 
 			searchThread = new Thread(new ThreadStart(searchFunc));
 			searchThread.Start();
