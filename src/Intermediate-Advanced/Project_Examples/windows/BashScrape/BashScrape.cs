@@ -517,7 +517,7 @@ namespace BashScrape
 				IAsyncResult shown = BeginInvoke(new MethodInvoker(delegate {
 					if (match)
 						lbResults.Items.Add(num);
-					int matchCount = lbResults.Items.Count;;
+					int matchCount = lbResults.Items.Count;
 					int totalCount = currentDBTable.Count;
 					lblResults.Text = matchCount.ToString() + " / " + totalCount.ToString() + " matches";
 				}));
