@@ -406,8 +406,6 @@ namespace BashScrape
 					string rating = sc.containedString("+</a>(", ")<");
 					string quote = sc.containedString("<p class=\"qt\">", "</p>");
 
-					if (num == null) break;
-
 					int id = int.Parse(num);
 
 					table.Add(id, new DBQuote(rating, quote));
